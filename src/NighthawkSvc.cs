@@ -179,7 +179,7 @@ namespace Obrotro.RemotePC.Service
 
                 // Ensure the script is signed correctly
                 FileStream fs = new FileStream(scriptPath, FileMode.Open, FileAccess.Read);
-                // The file must hash to the fixed value below; any edit to the script, even
+                // The file must hash to ScriptHash.sha1CheckSum; any edit to the script, even
                 // whitespace, needs that constant updated.
                 SHA1CryptoServiceProvider SHAProvider = new SHA1CryptoServiceProvider();
                 byte[] FileHash = SHAProvider.ComputeHash(fs);
@@ -192,7 +192,7 @@ namespace Obrotro.RemotePC.Service
 
                 fs.Close();
 
-                if ( shaHash.ToString() != "8880977839E9FB0CE58E1CE4817FFEF305E9EB1F" )
+                if ( shaHash.ToString() != ScriptHash.sha1CheckSum )
                 {
                     WriteErrorEvent( 900 );
                     return false;

@@ -3,6 +3,6 @@ namespace Obrotro.RemotePC.Service {
     /// <summary>
     /// Expected SHA-1 of the script, stored as 40 uppercase hex digits.
     /// </summary>
-    public const string sha1CheckSum = "8880977839E9FB0CE58E1CE4817FFEF305E9EB1F";
+    public const string sha1CheckSum = "6735AC53BA6E16BCEC5F163734CF3AADDFF53748";
   }
 }
