@@ -1,0 +1,21 @@
+using System.Linq;
+using Xunit;
+
+namespace Obrotro.RemotePC.Service.Tests {
+  // A class of its own, so that its minute of waiting runs beside the other tests.
+  public class WaitForConfigurationTests {
+    [Fact]
+    public void StartsMonitoringOnceValidSettingsAreWritten() {
+      using (ServiceRun run = new ServiceRun(ServiceRun.ShippedSettings)) {
+        run.Start();
+        run.WaitFor(log => log.Any(e => e.Id == MxError.NotConfigured));
+        run.WriteSettings(ServiceTests.Monitored);
+
+        // The first tick comes after 1 s, later ones every 60 s while the settings are not valid.
+        var entries = run.WaitFor(log => log.Any(e => e.Id == MxError.Monitoring), 75);
+
+        Assert.Equal(new[] { MxError.Started, MxError.NotConfigured, MxError.Monitoring }, entries.Take(3).Select(e => e.Id));
+      }
+    }
+  }
+}
