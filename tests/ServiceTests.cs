@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -64,12 +65,13 @@ namespace Obrotro.RemotePC.Service.Tests {
 
       using (ServiceRun run = new ServiceRun(settings, broker)) {
         run.Start();
-        run.WaitFor(log => log.Count(e => e.Id > MxError.Started && e.Id != MxError.Monitoring) >= 2);
+        Func<ServiceRun.Entry, bool> assignment = e => e.Type == Information &&
+          e.Id != MxError.Started && e.Id != MxError.Monitoring && e.Id != MxError.Ended;
+        run.WaitFor(log => log.Count(assignment) >= 2);
         Thread.Sleep(3000);   // later ticks find both machines in the catalog and stay quiet
         run.Stop();
 
-        List<ServiceRun.Entry> assigned = run.Log().Where(e => e.Type == Information &&
-          e.Id > MxError.Started && e.Id != MxError.Monitoring && e.Id != MxError.Ended).ToList();
+        List<ServiceRun.Entry> assigned = run.Log().Where(assignment).ToList();
         Assert.Equal(2, assigned.Count);
         Assert.Contains(assigned, e => e.Message.Contains("PC-ALICE") && e.Message.Contains("alice"));
         Assert.Contains(assigned, e => e.Message.Contains("PC-DAVE") && e.Message.Contains("dave"));

@@ -14,23 +14,27 @@ function Read-StandInData {
     Get-Content -Raw -Path $env:BROKER_DATA | ConvertFrom-Json -AsHashtable
 }
 
-function Find-StandInItem([string]$List, [string]$Name) {
-    (Read-StandInData)[$List] | Where-Object { $_.Name -eq $Name } | Select-Object -First 1
+function Write-StandInData($Data) {
+    $Data | ConvertTo-Json -Depth 10 | Set-Content -Path $env:BROKER_DATA
+}
+
+function Find-StandInItem([string]$List, [string]$Name, $Data = (Read-StandInData)) {
+    $Data[$List] | Where-Object { $_.Name -eq $Name } | Select-Object -First 1
 }
 
 function Add-StandInItem([string]$List, [hashtable]$Item) {
     $data = Read-StandInData
     $data[$List] = @($data[$List]) + $Item
-    $data | ConvertTo-Json -Depth 10 | Set-Content -Path $env:BROKER_DATA
+    Write-StandInData $data
     $Item
 }
 
 function Set-StandInItem([string]$List, [string]$Name, [hashtable]$Values) {
     $data = Read-StandInData
-    $item = $data[$List] | Where-Object { $_.Name -eq $Name } | Select-Object -First 1
+    $item = Find-StandInItem $List $Name $data
     if (-not $item) { throw "$List has no item named '$Name'." }
     foreach ($key in $Values.Keys) { $item[$key] = $Values[$key] }
-    $data | ConvertTo-Json -Depth 10 | Set-Content -Path $env:BROKER_DATA
+    Write-StandInData $data
 }
 
 function Get-DirectoryOU([string]$Name) {
