@@ -8,8 +8,10 @@ line [id]text is logged with that id: below 100 Error, 100-999 Warning, 1000 and
 foreach ($ou in $machineOU) {
     if (-not (Get-DirectoryOU -Name $ou)) { "[102]Machine OU not found in the directory: $ou" }
 }
+$members = @()
 foreach ($sg in $userSG) {
-    if (-not (Get-DirectoryGroup -Name $sg)) { "[103]User security group not found in the directory: $sg" }
+    $group = Get-DirectoryGroup -Name $sg
+    if ($group) { $members += $group.Members } else { "[103]User security group not found in the directory: $sg" }
 }
 
 # Each qualifying machine that is not yet in the catalog goes to the user working on it.
@@ -24,7 +26,7 @@ foreach ($session in Get-BrokerSession) {
         $computer = Get-DirectoryComputer -Name $machine
         if (-not $computer -or $machineOU -notcontains $computer.OU) { continue }
     }
-    if ($userSG.Count -gt 0 -and -not ($userSG | Where-Object { (Get-DirectoryGroup -Name $_).Members -contains $user })) { continue }
+    if ($userSG.Count -gt 0 -and $members -notcontains $user) { continue }
 
     New-BrokerMachine -Name $machine -CatalogName $catName | Out-Null
     $published = if ($publishMachineNames) { $machine } else { $publishedName }

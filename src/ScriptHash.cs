@@ -3,6 +3,6 @@ namespace Obrotro.RemotePC.Service {
     /// <summary>
     /// Expected SHA-1 of the script, stored as 40 uppercase hex digits.
     /// </summary>
-    public const string sha1CheckSum = "6735AC53BA6E16BCEC5F163734CF3AADDFF53748";
+    public const string sha1CheckSum = "9C878F04F1B64F0D44D0A86B6F56E29A024A496F";
   }
 }
