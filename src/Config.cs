@@ -79,9 +79,11 @@ namespace Obrotro.RemotePC.Service {
           using (XmlTextReader reader = new XmlTextReader(strPathName)) {
             // Stops the reader from resolving external entities or DTDs referenced by the file.
             reader.XmlResolver = null;
-            reader.MoveToContent();
+            reader.ReadStartElement();
 
-            while (reader.Read() && bDisabled) {
+            // ReadElementString leaves the reader on the node after the element, so the next
+            // element is taken from there without another Read().
+            while ((reader.NodeType == XmlNodeType.Element || reader.Read()) && bDisabled) {
               if (reader.NodeType == XmlNodeType.Element) {
                 elementName = reader.Name;
                 // ReadElementString throws on an element with child elements, so nesting is

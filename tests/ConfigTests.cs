@@ -68,10 +68,14 @@ namespace Obrotro.RemotePC.Service.Tests {
       Assert.False(_config.bValid);
     }
 
-    [Fact]
-    public void RestrictedAndEnabledIsValidAndListsMayRepeat() {
-      Assert.Equal(0, Load("<Enabled>false", "<Enabled>true",
-        "<MachinesIncluded>*</MachinesIncluded>", "<MachinesIncluded>PC-*</MachinesIncluded>\n  <MachinesIncluded>LAB-*</MachinesIncluded>"));
+    [Theory]
+    [InlineData(">\n  <")]
+    [InlineData("><")]
+    public void RestrictedAndEnabledIsValidAndListsMayRepeat(string betweenElements) {
+      string errormsg;
+      Assert.Equal(0, Load(ServiceRun.Settings(ServiceRun.ShippedSettings, "<Enabled>false", "<Enabled>true",
+        "<MachinesIncluded>*</MachinesIncluded>", "<MachinesIncluded>PC-*</MachinesIncluded>\n  <MachinesIncluded>LAB-*</MachinesIncluded>",
+        ">\n  <", betweenElements), out errormsg));
       Assert.True(_config.bValid);
       Assert.Equal(new[] { "PC-*", "LAB-*" }, _config.MachinesIncluded);
     }
