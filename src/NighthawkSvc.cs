@@ -382,13 +382,11 @@ namespace Obrotro.RemotePC.Service
                                 {
                                     int closepos;
 
-                                    // At least one character must sit between the brackets.
-                                    if ((closepos = text.IndexOf("]")) > 1)
+                                    // At least one character must sit between the brackets, and
+                                    // a line whose id is no integer in Int16 range is skipped.
+                                    short id;
+                                    if ((closepos = text.IndexOf("]")) > 1 && Int16.TryParse(text.Substring(1, (closepos - 1)), out id))
                                     {
-                                        // The id must be an integer in Int16 range; otherwise
-                                        // Convert.ToInt16 throws out of RunScript.
-                                        int id = Convert.ToInt16(text.Substring(1, (closepos - 1)));
-
                                         // 102 and 103 are logged on every line of the run that
                                         // first reports them. The config flags are set after the
                                         // loop, and later runs suppress them.

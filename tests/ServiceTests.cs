@@ -100,7 +100,8 @@ namespace Obrotro.RemotePC.Service.Tests {
     public void ReportsUnknownOUAndGroupOnce() {
       string settings = ServiceRun.Settings(Monitored,
         "<MachineOU></MachineOU>", "<MachineOU>OU=Gone</MachineOU>",
-        "<UserSecurityGroup></UserSecurityGroup>", "<UserSecurityGroup>Nobody</UserSecurityGroup>");
+        // the group's second line looks like an id but holds none: it is skipped and the service goes on
+        "<UserSecurityGroup></UserSecurityGroup>", "<UserSecurityGroup>Nobody\n[Lab] Users</UserSecurityGroup>");
 
       using (ServiceRun run = new ServiceRun(settings)) {
         run.Start();
@@ -111,6 +112,7 @@ namespace Obrotro.RemotePC.Service.Tests {
         List<ServiceRun.Entry> entries = run.Log();
         Assert.Equal("OU=Gone", entries.Single(e => e.Id == MxError.InvalidMachineOU && e.Type == Warning).Message.Split(' ').Last());
         Assert.Equal("Nobody", entries.Single(e => e.Id == MxError.InvalidUserSecurityGroup && e.Type == Warning).Message.Split(' ').Last());
+        Assert.Equal(MxError.Ended, entries.Last().Id);
       }
     }
 
