@@ -190,15 +190,17 @@ namespace Obrotro.RemotePC.Service
                 for ( int i = 0; i < FileHash.Length; i++ )
                     shaHash.Append(FileHash[i].ToString("X2"));
 
-                fs.Close();
+                // Read back from the hashed stream, so the file cannot change between check and read.
+                fs.Position = 0;
 
                 if ( shaHash.ToString() != ScriptHash.sha1CheckSum )
                 {
+                    fs.Close();
                     WriteErrorEvent( 900 );
                     return false;
                 }
 
-                StreamReader script = new StreamReader(scriptPath);
+                StreamReader script = new StreamReader(fs);
                 try 
                 {
                     // Build a new script: transfer input to output, but skip any comments between <# and #> or after #
