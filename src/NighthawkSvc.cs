@@ -124,7 +124,8 @@ namespace Obrotro.RemotePC.Service
                 int retVal;
 
                 // Result 100 is not logged again here; the first occurrence was already logged
-                // from OnStart.
+                // from OnStart. Each read starts from the defaults, as the first one did.
+                _config = new Config();
                 if ((retVal = _config.LoadConfigurationXml(ref pathname)) != 0)
                 {
                     if (retVal != 100)        // No need to exit if we are waiting for configuration
