@@ -72,10 +72,9 @@ namespace Obrotro.RemotePC.Service.Tests {
     [InlineData(">\n  <")]
     [InlineData("><")]
     public void RestrictedAndEnabledIsValidAndListsMayRepeat(string betweenElements) {
-      string errormsg;
-      Assert.Equal(0, Load(ServiceRun.Settings(ServiceRun.ShippedSettings, "<Enabled>false", "<Enabled>true",
+      Assert.Equal(0, Load("<Enabled>false", "<Enabled>true",
         "<MachinesIncluded>*</MachinesIncluded>", "<MachinesIncluded>PC-*</MachinesIncluded>\n  <MachinesIncluded>LAB-*</MachinesIncluded>",
-        ">\n  <", betweenElements), out errormsg));
+        ">\n  <", betweenElements));
       Assert.True(_config.bValid);
       Assert.Equal(new[] { "PC-*", "LAB-*" }, _config.MachinesIncluded);
     }

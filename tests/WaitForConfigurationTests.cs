@@ -6,8 +6,8 @@ namespace Obrotro.RemotePC.Service.Tests {
   public class WaitForConfigurationTests {
     [Fact]
     public void StartsMonitoringOnceValidSettingsAreWritten() {
-      const string broker = "{ \"OUs\": [], \"Groups\": [], \"Computers\": [], \"Sessions\": [ { \"Machine\": \"PC-1\", \"User\": \"ann\" } ]," +
-        " \"Catalogs\": [], \"DesktopGroups\": [], \"Machines\": [] }";
+      string broker = ServiceRun.Settings(ServiceRun.EmptyBroker,
+        "\"Sessions\": []", "\"Sessions\": [ { \"Machine\": \"PC-1\", \"User\": \"ann\" } ]");
       // The settings written later publish machine names again: nothing of this first read may stay.
       using (ServiceRun run = new ServiceRun(ServiceRun.Settings(ServiceRun.ShippedSettings,
           "<PublishMachineNames>true", "<PublishMachineNames>false"), broker)) {
