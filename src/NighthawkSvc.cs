@@ -45,7 +45,7 @@ namespace Obrotro.RemotePC.Service
         {
             // Id 1000 and above is written as Information; logged before configuration is read, so
             // every start leaves an entry.
-            WriteErrorEvent(1000);
+            WriteErrorEvent(MxError.Started);
 
             _config = new Config();
 
@@ -61,7 +61,7 @@ namespace Obrotro.RemotePC.Service
                 WriteErrorEvent(retVal, pathname);
                 if (!_config.bValid)
                 {
-                    if (retVal != 100)        // No need to exit if we are waiting for configuration
+                    if (retVal != MxError.NotConfigured)        // No need to exit if we are waiting for configuration
                     {
                         // Exiting inside OnStart ends the whole process, so the service never
                         // reaches the running state.
@@ -78,7 +78,7 @@ namespace Obrotro.RemotePC.Service
                     // Error events are written by LoadAndVerifyScript...
                     Environment.Exit(1);
                 }
-                WriteErrorEvent(2000);
+                WriteErrorEvent(MxError.Monitoring);
             }
 
 
@@ -128,7 +128,7 @@ namespace Obrotro.RemotePC.Service
                 _config = new Config();
                 if ((retVal = _config.LoadConfigurationXml(ref pathname)) != 0)
                 {
-                    if (retVal != 100)        // No need to exit if we are waiting for configuration
+                    if (retVal != MxError.NotConfigured)        // No need to exit if we are waiting for configuration
                     {
                         WriteErrorEvent(retVal, pathname);
                         Environment.Exit(retVal);
@@ -136,7 +136,7 @@ namespace Obrotro.RemotePC.Service
                 }
                 else
                 {
-                    WriteErrorEvent(2000);
+                    WriteErrorEvent(MxError.Monitoring);
                     // Fires at once, then at the configured interval. The script is not loaded
                     // yet, so the next tick loads it in the _script == null branch.
                     _stateTimer.Change(0, _config.TimerSeconds * 1000);     // We shorten the timer interval for faster feedback to Admin.
@@ -158,7 +158,7 @@ namespace Obrotro.RemotePC.Service
                 _runspace.Close();
             }
 
-            WriteErrorEvent(9000);    // Write SERVICE_STOPPED entry to eventLog
+            WriteErrorEvent(MxError.Ended);    // Write SERVICE_STOPPED entry to eventLog
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Obrotro.RemotePC.Service
                 // Ensure that the script exists
                 if (!File.Exists(scriptPath))
                 {
-                    WriteErrorEvent(21, scriptPath);
+                    WriteErrorEvent(MxError.ScriptMissing, scriptPath);
                     return false;
                 }
 
@@ -197,7 +197,7 @@ namespace Obrotro.RemotePC.Service
                 if ( shaHash.ToString() != ScriptHash.sha1CheckSum )
                 {
                     fs.Close();
-                    WriteErrorEvent( 900 );
+                    WriteErrorEvent( MxError.ScriptModified );
                     return false;
                 }
 
@@ -253,7 +253,7 @@ namespace Obrotro.RemotePC.Service
                     if (!bFoundParms)
                     {
                         // #INSERTPARMS did not appear in the script. 
-                        WriteErrorEvent(22);
+                        WriteErrorEvent(MxError.ScriptInvalid);
                         return false;
                     }
 
@@ -269,7 +269,7 @@ namespace Obrotro.RemotePC.Service
             catch (Exception e)
             {
                 // File and read errors are reported as id 22 together with the exception text.
-                WriteErrorEvent(22, e.Message);    // Write BAD_SCRIPT entry to eventLog
+                WriteErrorEvent(MxError.ScriptInvalid, e.Message);    // Write BAD_SCRIPT entry to eventLog
                 return false;
             }
 
@@ -354,7 +354,7 @@ namespace Obrotro.RemotePC.Service
                 }
                 catch (System.Exception e)
                 {
-                    WriteToEventLog(e.Message, 22);
+                    WriteToEventLog(e.Message, MxError.ScriptInvalid);
                     results.Add(new PSObject(e.Message));
                 }
                 finally
@@ -393,7 +393,7 @@ namespace Obrotro.RemotePC.Service
                                         // 102 and 103 are logged on every line of the run that
                                         // first reports them. The config flags are set after the
                                         // loop, and later runs suppress them.
-                                        if (id == 102)
+                                        if (id == MxError.InvalidMachineOU)
                                         {
                                             if (_config.bInvalidMachineOU)
                                             {
@@ -404,7 +404,7 @@ namespace Obrotro.RemotePC.Service
                                                 invalidMachineOU = true;
                                             }
                                         }
-                                        else if (id == 103)
+                                        else if (id == MxError.InvalidUserSecurityGroup)
                                         {
                                             if (_config.bInvalidUserSG)
                                             {
@@ -489,12 +489,12 @@ namespace Obrotro.RemotePC.Service
                 }
                 else
                 {
-                    WriteErrorEvent( 22, "Unable to load SaveConfigAsMetadata.ps1" );
+                    WriteErrorEvent( MxError.ScriptInvalid, "Unable to load SaveConfigAsMetadata.ps1" );
                 }
             }
             catch (Exception e)
             {
-                WriteErrorEvent(22, e.Message);    // Write BAD_SCRIPT entry to eventLog
+                WriteErrorEvent(MxError.ScriptInvalid, e.Message);    // Write BAD_SCRIPT entry to eventLog
             }
             
         }
