@@ -50,15 +50,15 @@ namespace Obrotro.RemotePC.Service
             _config = new Config();
 
             // Load the Configuration and perform Validation. A validation error causes us to exit.
-            String pathname = String.Empty;
+            String errormsg = String.Empty;
 
             int retVal;
 
             // A non-zero result is always logged here; 100 means the service is waiting for
             // configuration and keeps running.
-            if ((retVal = _config.LoadConfigurationXml(ref pathname)) != 0)
+            if ((retVal = _config.LoadConfigurationXml(ref errormsg)) != 0)
             {
-                WriteErrorEvent(retVal, pathname);
+                WriteErrorEvent(retVal, errormsg);
                 if (!_config.bValid)
                 {
                     if (retVal != MxError.NotConfigured)        // No need to exit if we are waiting for configuration
@@ -119,18 +119,18 @@ namespace Obrotro.RemotePC.Service
             else
             {
                 // Load the Configuration and perform Validation. A validation error causes us to exit.
-                String pathname = String.Empty;
+                String errormsg = String.Empty;
 
                 int retVal;
 
                 // Result 100 is not logged again here; the first occurrence was already logged
                 // from OnStart. Each read starts from the defaults, as the first one did.
                 _config = new Config();
-                if ((retVal = _config.LoadConfigurationXml(ref pathname)) != 0)
+                if ((retVal = _config.LoadConfigurationXml(ref errormsg)) != 0)
                 {
                     if (retVal != MxError.NotConfigured)        // No need to exit if we are waiting for configuration
                     {
-                        WriteErrorEvent(retVal, pathname);
+                        WriteErrorEvent(retVal, errormsg);
                         Environment.Exit(retVal);
                     }
                 }
