@@ -263,7 +263,7 @@ namespace Obrotro.RemotePC.Service
                 finally
                 {
                     if (script != null)
-                        ((IDisposable)script).Dispose();
+                        script.Dispose();
                 }
             }
             catch (Exception e)
@@ -479,9 +479,7 @@ namespace Obrotro.RemotePC.Service
                         }
                     }
 
-                    String save_script = strBuild.ToString();
-
-                    if (RunScript(save_script))
+                    if (RunScript(strBuild.ToString()))
                     {
                         // The flag is set only if the runspace actually ran the script.
                         _bSavedMetadata = true;
@@ -517,9 +515,7 @@ namespace Obrotro.RemotePC.Service
             strBuild.Append( "$machinesIncluded = @(" );
             foreach (String elem in _config.MachinesIncluded)
             {
-                String memberName = elem;
-
-                strBuild.Append( "'" + QuoteValue(memberName) + "'," );
+                strBuild.Append( "'" + QuoteValue(elem) + "'," );
             }
             if ( _config.MachinesIncluded.Count > 0 ) strBuild.Remove( strBuild.Length - 1, 1 );
             strBuild.Append( ")\r\n" );
@@ -527,9 +523,7 @@ namespace Obrotro.RemotePC.Service
             strBuild.Append( "$machinesExcluded = @(" );
             foreach (String elem in _config.MachinesExcluded)
             {
-                String memberName = elem;
-
-                strBuild.Append("'" + QuoteValue(memberName) + "',");
+                strBuild.Append("'" + QuoteValue(elem) + "',");
             }
             if (_config.MachinesExcluded.Count > 0) strBuild.Remove(strBuild.Length - 1, 1);
             strBuild.Append(")\r\n");
