@@ -70,9 +70,9 @@ namespace Obrotro.RemotePC.Service {
         // exactly 1 the file restricts nothing and is rejected as NotConfigured.
         char[] chrPubElems = new char[9];
         string elementName = "";
-        // Despite the name, this turns false when Enabled or PublishMachineNames holds something
+        // Turns false when Enabled or PublishMachineNames holds something
         // other than true or false, which ends the read loop at once.
-        bool bDisabled = true;
+        bool bValidValues = true;
 
         // Read the XML document
         try {
@@ -83,7 +83,7 @@ namespace Obrotro.RemotePC.Service {
 
             // ReadElementString leaves the reader on the node after the element, so the next
             // element is taken from there without another Read().
-            while ((reader.NodeType == XmlNodeType.Element || reader.Read()) && bDisabled) {
+            while ((reader.NodeType == XmlNodeType.Element || reader.Read()) && bValidValues) {
               if (reader.NodeType == XmlNodeType.Element) {
                 elementName = reader.Name;
                 // ReadElementString throws on an element with child elements, so nesting is
@@ -97,7 +97,7 @@ namespace Obrotro.RemotePC.Service {
                     if (sValue == "true") {
                       this.bEnabled = true;
                     } else {
-                      if (sValue != "false") bDisabled = false;
+                      if (sValue != "false") bValidValues = false;
                     }
                     break;
                   case "TimerSeconds":
@@ -129,7 +129,7 @@ namespace Obrotro.RemotePC.Service {
                     if (sValue == "false") {
                       this.bPublishMachineNames = false;
                     } else {
-                      if (sValue == "true") chrPubElems[4]++; else bDisabled = false;
+                      if (sValue == "true") chrPubElems[4]++; else bValidValues = false;
                     }
                     break;
                   case "MachinesIncluded":
@@ -164,7 +164,7 @@ namespace Obrotro.RemotePC.Service {
                     throw new System.Exception();
                 }
               }
-            };
+            }
           }
         } catch (System.Exception e) {
           errormsg = e.Message;
@@ -172,7 +172,7 @@ namespace Obrotro.RemotePC.Service {
           return result;
         }
 
-        if (bDisabled == false) {
+        if (bValidValues == false) {
           errormsg = "<" + elementName + ">";
           result = MxError.InvalidValue;
         } else {
