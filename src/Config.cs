@@ -136,28 +136,28 @@ namespace Obrotro.RemotePC.Service {
                     chrTopElems[6]++;
                     // Empty and repeated entries are skipped, so these lists never hold duplicates
                     // or blanks.
-                    bool MachineFound = this.MachinesIncluded.Contains(sValue) || sValue == "";
-                    if (!MachineFound) this.MachinesIncluded.Add(sValue);
+                    bool bSkip = this.MachinesIncluded.Contains(sValue) || sValue == "";
+                    if (!bSkip) this.MachinesIncluded.Add(sValue);
                     // A "*" entry marks the list as unrestricted.
                     if (sValue == "*") chrPubElems[5]++;
                     break;
                   case "MachinesExcluded":
                     chrTopElems[7]++;
-                    MachineFound = this.MachinesExcluded.Contains(sValue) || sValue == "";
-                    if (!MachineFound) this.MachinesExcluded.Add(sValue);
+                    bSkip = this.MachinesExcluded.Contains(sValue) || sValue == "";
+                    if (!bSkip) this.MachinesExcluded.Add(sValue);
                     if (sValue == "*") chrPubElems[6]++;
                     break;
                   case "MachineOU":
                     chrTopElems[8]++;
-                    MachineFound = this.MachineOU.Contains(sValue) || sValue == "";
-                    if (!MachineFound) this.MachineOU.Add(sValue);
+                    bSkip = this.MachineOU.Contains(sValue) || sValue == "";
+                    if (!bSkip) this.MachineOU.Add(sValue);
                     // An empty OU or group entry marks the list as unrestricted.
                     if (sValue == "") chrPubElems[7]++;
                     break;
                   case "UserSecurityGroup":
                     chrTopElems[9]++;
-                    MachineFound = this.UserSG.Contains(sValue) || sValue == "";
-                    if (!MachineFound) this.UserSG.Add(sValue);
+                    bSkip = this.UserSG.Contains(sValue) || sValue == "";
+                    if (!bSkip) this.UserSG.Add(sValue);
                     if (sValue == "") chrPubElems[8]++;
                     break;
                   default:
