@@ -72,9 +72,8 @@ namespace Obrotro.RemotePC.Service.Tests {
     [InlineData(">\n  <")]
     [InlineData("><")]
     public void RestrictedAndEnabledIsValidAndListsMayRepeat(string betweenElements) {
-      Assert.Equal(0, Load("<Enabled>false", "<Enabled>true",
-        "<MachinesIncluded>*</MachinesIncluded>", "<MachinesIncluded>PC-*</MachinesIncluded>\n  <MachinesIncluded>LAB-*</MachinesIncluded>",
-        ">\n  <", betweenElements));
+      string errormsg;
+      Assert.Equal(0, Load(ServiceRun.Settings(ServiceTests.Monitored, ">\n  <", betweenElements), out errormsg));
       Assert.True(_config.bValid);
       Assert.Equal(new[] { "PC-*", "LAB-*" }, _config.MachinesIncluded);
     }
